@@ -1,0 +1,55 @@
+// Stand-in for MonoMod's generated On.RoR2 hooks: each hook is called with the next one as orig, the
+// hook added last first and the game's own method last; hooks of a destroyed plugin are skipped.
+using System.Collections.Generic;
+
+namespace On.RoR2
+{
+    public static class PickupDisplay
+    {
+        public delegate void orig_RebuildModel(global::RoR2.PickupDisplay self);
+        public delegate void hook_RebuildModel(orig_RebuildModel orig, global::RoR2.PickupDisplay self);
+        public delegate void orig_Update(global::RoR2.PickupDisplay self);
+        public delegate void hook_Update(orig_Update orig, global::RoR2.PickupDisplay self);
+
+        private static readonly List<hook_RebuildModel> RebuildModelHooks = new List<hook_RebuildModel>();
+        private static readonly List<hook_Update> UpdateHooks = new List<hook_Update>();
+
+        public static event hook_RebuildModel RebuildModel
+        {
+            add => RebuildModelHooks.Add(value);
+            remove => RebuildModelHooks.Remove(value);
+        }
+
+        public static event hook_Update Update
+        {
+            add => UpdateHooks.Add(value);
+            remove => UpdateHooks.Remove(value);
+        }
+
+        internal static void CallRebuildModel(global::RoR2.PickupDisplay self, orig_RebuildModel game)
+        {
+            orig_RebuildModel next = game;
+            foreach (hook_RebuildModel hook in RebuildModelHooks)
+            {
+                // A hook whose plugin was destroyed with its scene is left out.
+                if (hook.Target is UnityEngine.Object owner && !owner) continue;
+                orig_RebuildModel inner = next;
+                next = target => hook(inner, target);
+            }
+            next(self);
+        }
+
+        internal static void CallUpdate(global::RoR2.PickupDisplay self, orig_Update game)
+        {
+            orig_Update next = game;
+            foreach (hook_Update hook in UpdateHooks)
+            {
+                // A hook whose plugin was destroyed with its scene is left out.
+                if (hook.Target is UnityEngine.Object owner && !owner) continue;
+                orig_Update inner = next;
+                next = target => hook(inner, target);
+            }
+            next(self);
+        }
+    }
+}
