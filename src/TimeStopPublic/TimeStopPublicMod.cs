@@ -352,6 +352,7 @@ public sealed class TimeStopPublicMod : MelonMod
         _publicTimeStopDuration = _publicPreferences.CreateEntry("LegacyTimeStopDuration", 7f, null, "Compatibility only; public Time Stop ability is disabled.");
         SetupPublicBoneMenu();
         Hooking.OnLevelUnloaded += OnLevelUnloaded;
+        LabFusion.SDK.Modules.ModuleManager.RegisterModule<TimeStopPublicModule>();
         // Each clip loads in its own coroutine. A clip that fails stays null; the matching play
         // call then skips it or tries loading again on demand.
         MelonCoroutines.Start(LoadLooseSound("dodge.wav", clip => _dodgeSound = clip));
