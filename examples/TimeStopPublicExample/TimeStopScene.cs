@@ -32,6 +32,7 @@ public sealed class TimeStopScene
     public required GameObject Npc { get; init; }
 
     public Hand RightHand => Player.RightHand;
+    public Hand LeftHand => Player.LeftHand;
     public BaseController Right => Player.RightController;
     public BaseController Left => Player.LeftController;
     public Rigidbody[] NpcBodies => Npc.GetComponentsInChildren<Rigidbody>();
@@ -44,6 +45,7 @@ public sealed class TimeStopScene
         MelonHost.Quit();
         Engine.Reset();
         NetworkHelper.Disconnect();
+        ModuleManager.Reset();
         Notifications.Clear();
         RigManager local = BuildRig("Local Rig", Vector3.zero);
         Player.SetLocalRig(local);

@@ -34,6 +34,15 @@ namespace LabFusion.SDK.Modules
             Modules.Add(module);
             module.Register();
         }
+
+        /// <summary>
+        /// A fresh start of the game: no modules and no message handlers.
+        /// </summary>
+        public static void Reset()
+        {
+            Modules.Clear();
+            ModuleMessageManager.Handlers.Clear();
+        }
     }
 
     public sealed class ReceivedMessage
@@ -60,7 +69,7 @@ namespace LabFusion.SDK.Modules
 
     public static class ModuleMessageManager
     {
-        private static readonly List<ModuleMessageHandler> Handlers = new List<ModuleMessageHandler>();
+        internal static readonly List<ModuleMessageHandler> Handlers = new List<ModuleMessageHandler>();
 
         public static void RegisterHandler<T>() where T : ModuleMessageHandler, new() => Handlers.Add(new T());
 
