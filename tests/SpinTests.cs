@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-public class SpinTests
+public class SpinTests : IDisposable
 {
     private readonly string _configFile;
 
@@ -19,6 +19,8 @@ public class SpinTests
         BepInEx.Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "spin-tests-" + Guid.NewGuid().ToString("N"));
         _configFile = Path.Combine(BepInEx.Paths.ConfigPath, Spin.Main.PluginGUID + ".cfg");
     }
+
+    public void Dispose() => Directory.Delete(BepInEx.Paths.BepInExRootPath, true);
 
     private static void Load() => Chainloader.LoadPlugins(typeof(Spin.Main).Assembly);
 

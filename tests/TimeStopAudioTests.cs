@@ -14,15 +14,19 @@ namespace Tests;
 public abstract class InTempDirectory : IDisposable
 {
     private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+    private readonly string _directory = Path.Combine(Path.GetTempPath(), "timestop-" + Guid.NewGuid().ToString("N"));
 
     protected InTempDirectory()
     {
-        string directory = Path.Combine(Path.GetTempPath(), "timestop-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(directory, "TimeStopMod"));
-        Directory.SetCurrentDirectory(directory);
+        Directory.CreateDirectory(Path.Combine(_directory, "TimeStopMod"));
+        Directory.SetCurrentDirectory(_directory);
     }
 
-    public virtual void Dispose() => Directory.SetCurrentDirectory(_previousDirectory);
+    public virtual void Dispose()
+    {
+        Directory.SetCurrentDirectory(_previousDirectory);
+        Directory.Delete(_directory, true);
+    }
 }
 
 public class TimeStopAudioTests : InTempDirectory

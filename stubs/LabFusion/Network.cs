@@ -93,7 +93,7 @@ namespace LabFusion.Network
 
 namespace LabFusion.Network.Serialization
 {
-    public enum Precision { None, HalfPrecision }
+    public enum Precision { None }
 
     public interface INetSerializable
     {
@@ -103,7 +103,6 @@ namespace LabFusion.Network.Serialization
 
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref byte value);
         void SerializeValue(ref float value);
         void SerializeValue(ref Vector3 value);
@@ -123,8 +122,6 @@ namespace LabFusion.Network.Serialization
             _stream = new MemoryStream(capacity);
             _writer = new BinaryWriter(_stream);
         }
-
-        public bool IsReader => false;
 
         /// <summary>
         /// The bytes of the data; they must come to the size that the data states.
@@ -159,8 +156,6 @@ namespace LabFusion.Network.Serialization
         private readonly BinaryReader _reader;
 
         public NetReader(byte[] bytes) { _reader = new BinaryReader(new MemoryStream(bytes, false)); }
-
-        public bool IsReader => true;
 
         public T Read<T>() where T : INetSerializable, new()
         {

@@ -19,13 +19,9 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
     }
 
     public static class Paths
@@ -38,11 +34,9 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            Info = GetType().GetCustomAttribute<BepInPlugin>();
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"));
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, GetType().GetCustomAttribute<BepInPlugin>().GUID + ".cfg"));
         }
 
-        public BepInPlugin Info { get; }
         public ConfigFile Config { get; }
     }
 }
@@ -72,7 +66,7 @@ namespace BepInEx.Configuration
     {
         internal string Section, Key, Description;
         internal abstract object BoxedValue { get; set; }
-        internal abstract object BoxedDefault { get; }
+        internal object BoxedDefault;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -80,9 +74,7 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, T value) { _file = file; _value = value; DefaultValue = value; }
-
-        public T DefaultValue { get; }
+        internal ConfigEntry(ConfigFile file, T value) { _file = file; _value = value; BoxedDefault = value; }
 
         public T Value
         {
@@ -95,7 +87,6 @@ namespace BepInEx.Configuration
         }
 
         internal override object BoxedValue { get => _value; set => _value = (T)value; }
-        internal override object BoxedDefault => DefaultValue;
     }
 
     /// <summary>

@@ -140,7 +140,6 @@ namespace UnityEngine
         public static float Sqrt(float value) => MathF.Sqrt(value);
         public static float Sin(float value) => MathF.Sin(value);
         public static float Cos(float value) => MathF.Cos(value);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public struct Color

@@ -59,7 +59,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody { get; internal set; }
         public Transform transform => rigidbody ? rigidbody.transform : collider.transform;
-        public GameObject gameObject => transform.gameObject;
     }
 
     public static class Physics

@@ -59,46 +59,41 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
-        {
-            ElementName = name;
-            ElementColor = color;
-        }
+        protected Element(string name) { ElementName = name; }
 
         public string ElementName { get; }
-        public Color ElementColor { get; }
     }
 
     public sealed class Page : Element
     {
-        public Page(string name, Color color) : base(name, color) { }
+        public Page(string name) : base(name) { }
 
-        public static Page Root { get; private set; } = new Page("Root", Color.white);
+        public static Page Root { get; private set; } = new Page("Root");
 
         public List<Element> Elements { get; } = new List<Element>();
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var page = new Page(name, color);
+            var page = new Page(name);
             if (createLink) Elements.Add(page);
             return page;
         }
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback)
         {
-            var element = new BoolElement(name, color, startValue, callback);
+            var element = new BoolElement(name, startValue, callback);
             Elements.Add(element);
             return element;
         }
 
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
         {
-            var element = new FloatElement(name, color, startValue, increment, minValue, maxValue, callback);
+            var element = new FloatElement(name, startValue, callback);
             Elements.Add(element);
             return element;
         }
 
-        internal static void Clear() => Root = new Page("Root", Color.white);
+        internal static void Clear() => Root = new Page("Root");
     }
 
     /// <summary>
@@ -109,7 +104,7 @@ namespace BoneLib.BoneMenu
         private readonly Action<bool> _callback;
         private bool _value;
 
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
         {
             _value = value;
             _callback = callback;
@@ -131,18 +126,11 @@ namespace BoneLib.BoneMenu
         private readonly Action<float> _callback;
         private float _value;
 
-        public FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue, Action<float> callback) : base(name, color)
+        public FloatElement(string name, float value, Action<float> callback) : base(name)
         {
             _value = value;
-            Increment = increment;
-            MinValue = minValue;
-            MaxValue = maxValue;
             _callback = callback;
         }
-
-        public float Increment { get; }
-        public float MinValue { get; }
-        public float MaxValue { get; }
 
         public float Value
         {

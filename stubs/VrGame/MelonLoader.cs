@@ -23,27 +23,16 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -51,7 +40,6 @@ namespace MelonLoader
 
     public abstract class MelonMod
     {
-        public MelonInfoAttribute Info { get; internal set; }
         public MelonLogger.Instance LoggerInstance { get; internal set; }
 
         public virtual void OnInitializeMelon() { }
@@ -180,7 +168,7 @@ namespace MelonLoader
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             string stored = MelonPreferences.Stored(Identifier, identifier);
             if (stored is not null)
             {
@@ -197,7 +185,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string Description { get; internal set; }
         internal abstract string Text { get; }
     }
 
@@ -219,7 +206,6 @@ namespace MelonLoader
         {
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>();
             _mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            _mod.Info = info;
             _mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             Engine.FixedStepped += FixedStep;
             Engine.Updated += Update;
