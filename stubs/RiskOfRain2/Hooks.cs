@@ -1,5 +1,6 @@
 // Stand-in for MonoMod's generated On.RoR2 hooks: each hook is called with the next one as orig, the
 // hook added last first and the game's own method last; hooks of a destroyed plugin are skipped.
+using System;
 using System.Collections.Generic;
 
 namespace On.RoR2
@@ -26,30 +27,22 @@ namespace On.RoR2
             remove => UpdateHooks.Remove(value);
         }
 
-        internal static void CallRebuildModel(global::RoR2.PickupDisplay self, orig_RebuildModel game)
-        {
-            orig_RebuildModel next = game;
-            foreach (hook_RebuildModel hook in RebuildModelHooks)
-            {
-                // A hook whose plugin was destroyed with its scene is left out.
-                if (hook.Target is UnityEngine.Object owner && !owner) continue;
-                orig_RebuildModel inner = next;
-                next = target => hook(inner, target);
-            }
-            next(self);
-        }
+        internal static void CallRebuildModel(global::RoR2.PickupDisplay self, orig_RebuildModel game) =>
+            Chain(RebuildModelHooks, game, (hook, inner) => target => hook(inner, target))(self);
 
-        internal static void CallUpdate(global::RoR2.PickupDisplay self, orig_Update game)
+        internal static void CallUpdate(global::RoR2.PickupDisplay self, orig_Update game) =>
+            Chain(UpdateHooks, game, (hook, inner) => target => hook(inner, target))(self);
+
+        private static TOrig Chain<THook, TOrig>(List<THook> hooks, TOrig game, Func<THook, TOrig, TOrig> wrap) where THook : Delegate
         {
-            orig_Update next = game;
-            foreach (hook_Update hook in UpdateHooks)
+            TOrig next = game;
+            foreach (THook hook in hooks)
             {
                 // A hook whose plugin was destroyed with its scene is left out.
                 if (hook.Target is UnityEngine.Object owner && !owner) continue;
-                orig_Update inner = next;
-                next = target => hook(inner, target);
+                next = wrap(hook, next);
             }
-            next(self);
+            return next;
         }
     }
 }

@@ -99,18 +99,18 @@ namespace BoneLib.BoneMenu
     /// <summary>
     /// Setting Value is what the player does on the menu: the element takes it and calls back.
     /// </summary>
-    public sealed class BoolElement : Element
+    public abstract class ValueElement<T> : Element
     {
-        private readonly Action<bool> _callback;
-        private bool _value;
+        private readonly Action<T> _callback;
+        private T _value;
 
-        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
+        protected ValueElement(string name, T value, Action<T> callback) : base(name)
         {
             _value = value;
             _callback = callback;
         }
 
-        public bool Value
+        public T Value
         {
             get => _value;
             set
@@ -121,26 +121,14 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public sealed class FloatElement : Element
+    public sealed class BoolElement : ValueElement<bool>
     {
-        private readonly Action<float> _callback;
-        private float _value;
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name, value, callback) { }
+    }
 
-        public FloatElement(string name, float value, Action<float> callback) : base(name)
-        {
-            _value = value;
-            _callback = callback;
-        }
-
-        public float Value
-        {
-            get => _value;
-            set
-            {
-                _value = value;
-                _callback?.Invoke(value);
-            }
-        }
+    public sealed class FloatElement : ValueElement<float>
+    {
+        public FloatElement(string name, float value, Action<float> callback) : base(name, value, callback) { }
     }
 }
 
