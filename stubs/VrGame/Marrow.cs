@@ -1,6 +1,6 @@
 // Stand-in for the VR game's Il2CppSLZ.Marrow types: the player rig with its physics rig, hands, controllers
-// whose input the host sets each frame, grips, entities, the pool, NPC markers, health and attacks. Nothing
-// here simulates the game; these hold what the mod reads and writes.
+// whose input the host sets each frame, grips, entities, the pool, NPC markers, health and attacks. Beyond a
+// hand keeping what it holds in place, nothing here simulates the game; these hold what the mod reads and writes.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
