@@ -79,7 +79,7 @@ public class SpinTests : IDisposable
     }
 
     [Fact]
-    public void EachFrameTurnsTheModelOnThreeAxesFromLocalTimeAndHoldsItAtItsPivot()
+    public void EachFrameTurnsTheModelOnThreeAxesFromLocalTimeAndBobsItAboveItsPivot()
     {
         Load();
         PickupDisplay pickup = Rebuilt(7);
@@ -89,7 +89,9 @@ public class SpinTests : IDisposable
         Assert.Equal(0.3f, t, 4);
         Quaternion expected = Quaternion.Euler(speed * 0.25f * t, speed * t, speed * 0.25f * t);
         Assert.True(Quaternion.Angle(expected, pickup.modelObject.transform.localRotation) < 0.01f);
-        Assert.Equal(new Vector3(0f, 0.3f, 0f), pickup.modelObject.transform.localPosition);
+        float wave = pickup.verticalWave.Evaluate(t);
+        Assert.NotEqual(0f, wave);
+        Assert.Equal(new Vector3(0f, 0.3f + wave, 0f), pickup.modelObject.transform.localPosition);
     }
 
     [Fact]

@@ -53,9 +53,8 @@ namespace Spin
                 localEulerAngles.x = (self.spinSpeed * xSpinScale.Value) * self.localTime;
                 localEulerAngles.z = (self.spinSpeed * zSpinScale.Value) * self.localTime;
                 transform.localEulerAngles = localEulerAngles;
-                // The model is held at its pivot every frame, so verticalWave set in RebuildModel
-                // does not move it here.
-                transform.localPosition = self.localModelPivotPosition;
+                // The model bobs above its pivot by the verticalWave set in RebuildModel.
+                transform.localPosition = self.localModelPivotPosition + Vector3.up * self.verticalWave.Evaluate(self.localTime);
             }
         }
         private void PickupDisplay_RebuildModel(On.RoR2.PickupDisplay.orig_RebuildModel orig, PickupDisplay self)
