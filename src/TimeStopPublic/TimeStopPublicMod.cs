@@ -2176,7 +2176,7 @@ public sealed class TimeStopPublicMod : MelonMod
         {
             foreach (Animator animator in UnityEngine.Object.FindObjectsOfType<Animator>())
             {
-                if (animator is null || animator.transform.IsChildOf(Player.RigManager!.transform)) continue;
+                if (animator is null || (Player.RigManager is not null && animator.transform.IsChildOf(Player.RigManager.transform))) continue;
                 RigManager? ownerRig = animator.GetComponentInParent<RigManager>();
                 if (ownerRig is not null && NetworkPlayerManager.HasExternalPlayer(ownerRig)) continue;
                 if (!ShouldFreezeWorldTransform(animator.transform)) continue;
