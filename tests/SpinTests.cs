@@ -57,14 +57,14 @@ public class SpinTests : IDisposable
     }
 
     [Fact]
-    public void RebuildDrawsFromTheRunsTreasureRng()
+    public void RebuildDrawsBetweenTheSettingsAndLeavesTheRunsTreasureRngAlone()
     {
         Load();
         PickupDisplay pickup = Rebuilt(42);
-        var expected = new Xoroshiro128Plus(42);
-        Assert.Equal(expected.RangeFloat(300f, 600f), pickup.spinSpeed);
-        Assert.Equal(expected.RangeFloat(0.7f, 1.5f), pickup.verticalWave.amplitude);
-        Assert.Equal(expected.RangeFloat(0.4f, 0.8f), pickup.verticalWave.frequency);
+        Assert.InRange(pickup.spinSpeed, 300f, 600f);
+        Assert.InRange(pickup.verticalWave.amplitude, 0.7f, 1.5f);
+        Assert.InRange(pickup.verticalWave.frequency, 0.4f, 0.8f);
+        Assert.Equal(new Xoroshiro128Plus(42).nextUlong, Run.instance.treasureRng.nextUlong);
         Assert.NotEqual(pickup.spinSpeed, Rebuilt(43).spinSpeed);
     }
 

@@ -1,21 +1,18 @@
-// Does the host's part for the Spin plugin: BepInEx loads it, a run starts with the seed given on the
-// command line, two pickups are rebuilt and shown for 60 frames, then one is rebuilt with no run.
+// Does the host's part for the Spin plugin: BepInEx loads it, a run starts, two pickups are rebuilt and
+// shown for 60 frames, then one is rebuilt with no run.
 using System;
-using System.Globalization;
 using System.IO;
 using BepInEx.Bootstrap;
 using RoR2;
 using UnityEngine;
 
-ulong seed = args.Length > 0 ? ulong.Parse(args[0], CultureInfo.InvariantCulture) : 20261215UL;
 Chainloader.LoadPlugins(typeof(Spin.Main).Assembly);
 Console.WriteLine($"Loaded {Spin.Main.PluginGUID} {Spin.Main.PluginVersion}; settings in {Path.Combine(BepInEx.Paths.ConfigPath, Spin.Main.PluginGUID + ".cfg")}");
 Console.WriteLine($"Y speed {Spin.Main.ySpinSpeedMin.Value}-{Spin.Main.ySpinSpeedMax.Value}, X x{Spin.Main.xSpinScale.Value}, Z x{Spin.Main.zSpinScale.Value}, " +
     $"amplitude {Spin.Main.waveAmplitudeMin.Value}-{Spin.Main.waveAmplitudeMax.Value}, frequency {Spin.Main.waveFrequencyMin.Value}-{Spin.Main.waveFrequencyMax.Value}");
 
 Run run = new GameObject("Run").AddComponent<Run>();
-run.seed = seed;
-Console.WriteLine($"Run started with seed {seed}");
+Console.WriteLine("Run started");
 PickupDisplay[] pickups = [new GameObject("Pickup A").AddComponent<PickupDisplay>(), new GameObject("Pickup B").AddComponent<PickupDisplay>()];
 foreach (PickupDisplay pickup in pickups) pickup.RebuildModel();
 for (int frame = 0; frame < 60; frame++) Engine.Frame(1f / 60f);

@@ -21,6 +21,7 @@ namespace Spin
         public static ConfigEntry<float> waveAmplitudeMax { get; private set; }
         public static ConfigEntry<float> waveFrequencyMin { get; private set; }
         public static ConfigEntry<float> waveFrequencyMax { get; private set; }
+        private readonly Xoroshiro128Plus spinRng = new Xoroshiro128Plus((ulong)DateTime.UtcNow.Ticks);
         public void Awake()
         {
             xSpinScale = Config.Bind<float>("Speeeen", "X Axis Spin Multiplier", 0.25f, "Multiplied from Y Axis Minimum Spin Speed and Y Axis Maximum Spin Speed. Vanilla is 0");
@@ -61,16 +62,16 @@ namespace Spin
         {
             // orig runs first so the rolled speed and wave overwrite whatever it assigned.
             orig(self);
-            // Without a run there is no treasureRng, so the values from orig are kept.
+            // Outside a run the values from orig are kept.
             if (Run.instance)
             {
-                // Draws come from the run's treasureRng, so each rebuild advances that generator
-                // and uses up values shared with it.
-                self.spinSpeed = Run.instance.treasureRng.RangeFloat(ySpinSpeedMin.Value, ySpinSpeedMax.Value);
+                // Draws come from the plugin's own generator, so the run's treasureRng and the drops
+                // it decides are left untouched.
+                self.spinSpeed = spinRng.RangeFloat(ySpinSpeedMin.Value, ySpinSpeedMax.Value);
                 self.verticalWave = new Wave
                 {
-                    amplitude = Run.instance.treasureRng.RangeFloat(waveAmplitudeMin.Value, waveAmplitudeMax.Value),
-                    frequency = Run.instance.treasureRng.RangeFloat(waveFrequencyMin.Value, waveFrequencyMax.Value)
+                    amplitude = spinRng.RangeFloat(waveAmplitudeMin.Value, waveAmplitudeMax.Value),
+                    frequency = spinRng.RangeFloat(waveFrequencyMin.Value, waveFrequencyMax.Value)
                 };
             }
         }
