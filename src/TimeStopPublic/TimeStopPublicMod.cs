@@ -401,9 +401,9 @@ public sealed class TimeStopPublicMod : MelonMod
             _publicSpinHomingSpeed.Value = Mathf.Clamp(value, 2f, MaximumPublicSpinHomingSpeed);
             _publicPreferences!.SaveToFile(false);
         });
-        page.CreateFloat("Throw speed", new Color(1f, .42f, .08f), Mathf.Clamp(_publicSpinThrowSpeed!.Value, 1f, 99f), 1f, 1f, 99f, value =>
+        page.CreateFloat("Throw speed", new Color(1f, .42f, .08f), Mathf.Clamp(_publicSpinThrowSpeed!.Value, 1f, MaximumSpinSetting), 1f, 1f, MaximumSpinSetting, value =>
         {
-            _publicSpinThrowSpeed.Value = Mathf.Clamp(value, 1f, 99f);
+            _publicSpinThrowSpeed.Value = Mathf.Clamp(value, 1f, MaximumSpinSetting);
             _publicPreferences!.SaveToFile(false);
         });
     }
@@ -488,7 +488,7 @@ public sealed class TimeStopPublicMod : MelonMod
         if (data.Action == TimeStopPublicAction.SpinImpactLift)
         {
             if (data.TargetPlayer == PlayerIDManager.LocalSmallID)
-                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, privateControllerBootstrap ? 99f : 1.5f), data.Center);
+                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, privateControllerBootstrap ? 99f : PublicSpinPlayerImpactHeight), data.Center);
             return;
         }
         if (data.Action == TimeStopPublicAction.DodgeAttackerClone)
@@ -549,7 +549,7 @@ public sealed class TimeStopPublicMod : MelonMod
                 _scheduledSuperPunch = new()
                 {
                     ExecuteAt = Time.realtimeSinceStartup + Mathf.Max(.05f, data.Duration),
-                    CollisionRestoreAt = Time.realtimeSinceStartup + 10f,
+                    CollisionRestoreAt = Time.realtimeSinceStartup + SuperPunchCollisionGhostDuration,
                     Direction = data.Center.sqrMagnitude > .01f ? data.Center.normalized : Vector3.forward,
                     Speed = Mathf.Max(1f, data.Radius), Attacker = sender
                 };
@@ -778,7 +778,7 @@ public sealed class TimeStopPublicMod : MelonMod
         }
         if (!Player.RightController.GetBButtonDown()) return;
         float now = Time.realtimeSinceStartup;
-        if (now - _lastPublicSpinTap > .55f) _publicSpinTapCount = 0;
+        if (now - _lastPublicSpinTap > PublicSpinTapWindow) _publicSpinTapCount = 0;
         _lastPublicSpinTap = now;
         if (++_publicSpinTapCount < 4) return;
         ResetPublicSpinTapSequence();
@@ -896,7 +896,7 @@ public sealed class TimeStopPublicMod : MelonMod
                 });
                 // Raises the physics limit so the accelerating spin is not clamped. The original
                 // value is restored when the spin ends.
-                body.maxAngularVelocity = Mathf.Max(body.maxAngularVelocity, 1000000f);
+                body.maxAngularVelocity = Mathf.Max(body.maxAngularVelocity, PublicSpinPhysicsAngularLimit);
             }
             if (_publicSpinKind == PublicSpinTargetKind.Npc)
                 foreach (Animator animator in _publicSpinRoot.GetComponentsInChildren<Animator>(true))
@@ -935,7 +935,7 @@ public sealed class TimeStopPublicMod : MelonMod
         Vector3 axis = anchor.forward.sqrMagnitude > .001f ? anchor.forward.normalized : Vector3.up;
         Vector3 pivot = anchor.position;
         Vector3 heldTarget = anchor.TransformPoint(_publicSpinAnchorLocalPosition);
-        _publicSpinAngularSpeedDegrees += 900f * Time.fixedDeltaTime;
+        _publicSpinAngularSpeedDegrees += PublicSpinAngularAcceleration * Time.fixedDeltaTime;
         float angularSpeed = _publicSpinAngularSpeedDegrees * Mathf.Deg2Rad;
         Quaternion delta = Quaternion.AngleAxis(_publicSpinAngularSpeedDegrees * Time.fixedDeltaTime, axis);
         if (_publicSpinKind == PublicSpinTargetKind.Prop && _publicSpinPrimaryBody is not null)
@@ -1038,7 +1038,7 @@ public sealed class TimeStopPublicMod : MelonMod
             Vector3 launchDirection = handVelocity.magnitude >= 1f ? handVelocity.normalized : releaseAxis;
             if (!_publicSpinPrimaryBody.isKinematic)
             {
-                _publicSpinPrimaryBody.velocity = launchDirection * Mathf.Clamp(_publicSpinThrowSpeed?.Value ?? 10f, 1f, 99f);
+                _publicSpinPrimaryBody.velocity = launchDirection * Mathf.Clamp(_publicSpinThrowSpeed?.Value ?? 10f, 1f, MaximumSpinSetting);
                 _publicSpinPrimaryBody.angularVelocity = releaseAxis * (_publicSpinAngularSpeedDegrees * Mathf.Deg2Rad);
                 _publicSpinPrimaryBody.WakeUp();
             }
@@ -1046,7 +1046,7 @@ public sealed class TimeStopPublicMod : MelonMod
             // An existing relay on the body is reused, so repeated throws do not stack components.
             SpinThrownImpactRelay relay = _publicSpinPrimaryBody.GetComponent<SpinThrownImpactRelay>() ??
                 _publicSpinPrimaryBody.gameObject.AddComponent<SpinThrownImpactRelay>();
-            relay.Initialize(_publicSpinPrimaryBody, 4f, 1.5f, 15f);
+            relay.Initialize(_publicSpinPrimaryBody, PublicSpinNpcImpactHeight, PublicSpinPlayerImpactHeight, 15f);
             // Homing starts after HomingDelay (0.25–10 s), and the return is abandoned 20 s after
             // the throw.
             _publicSpinReturns.Add(new PublicSpinReturnState
@@ -1259,7 +1259,7 @@ public sealed class TimeStopPublicMod : MelonMod
         {
             if (!state.Homing || state.Body is null || state.Body.isKinematic) continue;
             Vector3 offset = target - state.Body.worldCenterOfMass;
-            float maxSpeed = Mathf.Clamp(_publicSpinHomingSpeed?.Value ?? 16f, 2f, 40f);
+            float maxSpeed = Mathf.Clamp(_publicSpinHomingSpeed?.Value ?? 16f, 2f, MaximumPublicSpinHomingSpeed);
             float speed = Mathf.Clamp(offset.magnitude * 6f, 1.5f, maxSpeed);
             Vector3 desired = offset.sqrMagnitude > .0001f ? offset.normalized * speed : Vector3.zero;
             // Home toward the hand center; the grab handoff remains conservative.
@@ -1431,7 +1431,7 @@ public sealed class TimeStopPublicMod : MelonMod
         // Only a floor/object contact starts its one-second recovery window.
         if (spin.Released)
         {
-            if (spin.HasContact && spin.ContactAt >= 0f && now - spin.ContactAt >= 1f) EndLocalSpin();
+            if (spin.HasContact && spin.ContactAt >= 0f && now - spin.ContactAt >= SpinRagdollContactGetUpDelay) EndLocalSpin();
             return;
         }
         // The spin ends when no update has arrived for 2 s, or when the first window runs out.
@@ -2273,9 +2273,9 @@ public sealed class TimeStopPublicMod : MelonMod
     /// </summary>
     private static float GetReachedRadius(RemoteStop stop, bool world)
     {
-        float finalRadius = Mathf.Clamp(stop.Radius, 0f, 99f);
+        float finalRadius = Mathf.Clamp(stop.Radius, 0f, MaximumTimeStopRadius);
         float radius = world
-            ? Mathf.Min(99f, finalRadius * 2f) : finalRadius;
+            ? Mathf.Min(MaximumTimeStopRadius, finalRadius * 2f) : finalRadius;
         if (stop.StartedAt <= 0f) return radius;
         float duration = stop.WaveOutDuration > 0f ? stop.WaveOutDuration : ChildWaveTravelDuration;
         float progress = Mathf.Clamp01((Time.realtimeSinceStartup - stop.StartedAt) / duration);
@@ -2656,7 +2656,7 @@ public sealed class TimeStopPublicMod : MelonMod
             Vector3 current = Player.PhysicsRig is not null && Player.PhysicsRig._feetRb is not null
                 ? Player.PhysicsRig._feetRb.position : Player.RigManager.transform.position;
             // The destination is 500 m along the direction and 500 m down from the feet.
-            Vector3 destination = current + direction * 500f + Vector3.down * 500f;
+            Vector3 destination = current + direction * SuperPunchPlayerTeleportDistance + Vector3.down * SuperPunchPlayerTeleportDepth;
             Player.RigManager.Teleport(destination, false);
         }
         // Give the bare mod an immediate forward/knockback cue before the lethal damage resolves.
