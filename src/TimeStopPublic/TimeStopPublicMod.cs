@@ -423,10 +423,10 @@ public sealed class TimeStopPublicMod : MelonMod
     internal void Receive(byte sender, TimeStopPublicData data)
     {
         bool trustedController = IsTrustedController(sender);
-        bool privateControllerBootstrap = trustedController ||
+        bool authenticatedController = trustedController ||
             _authenticatedControllerSenders.Contains(sender);
         // Private actions are accepted only from an authenticated controller.
-        if (IsPrivateControllerAction(data.Action) && !privateControllerBootstrap) return;
+        if (IsPrivateControllerAction(data.Action) && !authenticatedController) return;
         // Only the start actions record the sender as authenticated. Other private actions from
         // the same sender pass only through the platform check each time.
         if (trustedController && (data.Action == TimeStopPublicAction.StartArea ||
@@ -488,7 +488,7 @@ public sealed class TimeStopPublicMod : MelonMod
         if (data.Action == TimeStopPublicAction.SpinImpactLift)
         {
             if (data.TargetPlayer == PlayerIDManager.LocalSmallID)
-                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, privateControllerBootstrap ? 99f : PublicSpinPlayerImpactHeight), data.Center);
+                ApplyLocalSpinImpactLift(Mathf.Min(data.Radius, authenticatedController ? 99f : PublicSpinPlayerImpactHeight), data.Center);
             return;
         }
         if (data.Action == TimeStopPublicAction.DodgeAttackerClone)
@@ -2095,27 +2095,27 @@ public sealed class TimeStopPublicMod : MelonMod
             {
                 if (body is null || !IsTimeStopBall(body.gameObject)) continue;
                 MarrowEntity? entity = body.GetComponentInParent<MarrowEntity>();
-                GameObject exactRender = entity is not null ? entity.gameObject : body.gameObject;
-                if (!processed.Add(exactRender.GetInstanceID()) ||
-                    exactRender.GetComponentInChildren<Grip>(true) is not null)
+                GameObject ballRoot = entity is not null ? entity.gameObject : body.gameObject;
+                if (!processed.Add(ballRoot.GetInstanceID()) ||
+                    ballRoot.GetComponentInChildren<Grip>(true) is not null)
                     continue;
-                Collider[] colliders = exactRender.GetComponentsInChildren<Collider>(true);
+                Collider[] colliders = ballRoot.GetComponentsInChildren<Collider>(true);
                 if (colliders.Length == 0) continue;
-                SphereGrip grip = exactRender.AddComponent<SphereGrip>();
+                SphereGrip grip = ballRoot.AddComponent<SphereGrip>();
                 grip.autoConfigure = true;
                 grip.isThrowable = true;
                 grip.radius = .18f;
                 grip._maxRadius = .22f;
-                grip.targetTransform = exactRender.transform;
+                grip.targetTransform = ballRoot.transform;
                 Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> owned =
                     new(colliders.Length);
                 for (int i = 0; i < colliders.Length; i++) owned[i] = colliders[i];
                 grip.gripColliders = owned;
                 if (entity is not null) grip.SetEntity(entity);
                 grip.GetSubColliders();
-                InteractableHost host = exactRender.GetComponent<InteractableHost>();
-                if (host is null) host = exactRender.AddComponent<InteractableHost>();
-                host.DecorateHostOnChildGrips(exactRender.transform);
+                InteractableHost host = ballRoot.GetComponent<InteractableHost>();
+                if (host is null) host = ballRoot.AddComponent<InteractableHost>();
+                host.DecorateHostOnChildGrips(ballRoot.transform);
                 host.EnableInteraction();
                 LoggerInstance.Msg("Repaired Time Stop Ball grip.");
             }
@@ -2882,9 +2882,9 @@ public sealed class TimeStopPublicMod : MelonMod
         float verticalSpeed = HeightToVerticalSpeed(Mathf.Clamp(height, .25f, 99f));
         Vector3 horizontalNudge = Vector3.ProjectOnPlane(direction, Vector3.up);
         if (horizontalNudge.sqrMagnitude > .001f) horizontalNudge = horizontalNudge.normalized * 2f;
-        HashSet<int> healthyBodies = [];
+        HashSet<int> liftedBodyIds = [];
         foreach (Rigidbody body in Player.PhysicsRig.GetComponentsInChildren<Rigidbody>(true))
-            if (body is not null && !body.isKinematic && healthyBodies.Add(body.GetInstanceID()))
+            if (body is not null && !body.isKinematic && liftedBodyIds.Add(body.GetInstanceID()))
             {
                 body.velocity = horizontalNudge + Vector3.up * verticalSpeed;
                 body.WakeUp();
